@@ -1,0 +1,19 @@
+using System.Windows.Controls;
+
+namespace AirScreenPCServer.Control
+{
+    /// <summary>
+    /// Setting.xaml 的交互逻辑
+    /// </summary>
+    public partial class Setting : UserControl
+    {
+        /// <summary>
+        /// Empty placeholder control; its XAML holds only an empty grid and it has no behaviour of
+        /// its own.
+        /// </summary>
+        public Setting()
+        {
+            InitializeComponent();
+        }
+    }
+}
