@@ -236,8 +236,8 @@ namespace LiveServer
 			texdes.CpuAccessFlags = CpuAccessFlags.Read;
 			texdes.BindFlags = BindFlags.None;
 			texdes.Format = Format.B8G8R8A8_UNorm;
-			texdes.Height = factory.Adapters1[0].Outputs[0].Description.DesktopBounds.Height;
-			texdes.Width = factory.Adapters1[0].Outputs[0].Description.DesktopBounds.Width;
+			texdes.Height = factory.Adapters1[0].Outputs[0].Description.DesktopBounds.Bottom - factory.Adapters1[0].Outputs[0].Description.DesktopBounds.Top;
+			texdes.Width = factory.Adapters1[0].Outputs[0].Description.DesktopBounds.Right - factory.Adapters1[0].Outputs[0].Description.DesktopBounds.Left;
 			texdes.OptionFlags = ResourceOptionFlags.None;
 			texdes.MipLevels = 1;
 			texdes.ArraySize = 1;

@@ -11,8 +11,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Net.Sockets;
-using WindowsInput;
-using LordeTra.Virtual_Digitizer;
 using Microsoft.Win32;
 using System.Windows.Media.Effects;
 using System.Reflection;
@@ -93,6 +91,7 @@ namespace LiveServer
             (new Thread(SendScreenImageProc) { Name = "Broadcasting Screen Image" }).Start();
             (new Thread(ListenThreadProc) { Name = "Listening Connection Request Thread" }).Start();
             (new Thread(BroadcastThradProc) { Name = "Broadcast API Version Thread" }).Start();
+            (new Thread(ListenFileThreadProc) { Name = "Listening File Request Thread" }).Start();
 
 
 
@@ -314,6 +313,20 @@ namespace LiveServer
                 {
                     Thread.Sleep(1000);
                 }
+            }
+        }
+
+
+        void ListenFileThreadProc()
+        {
+            Socket listenSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            listenSocket.Bind(new IPEndPoint(0, 17073));
+            listenSocket.Listen(100);
+
+            while (true)
+            {
+                ReceiveFileHelper helper = new ReceiveFileHelper(listenSocket.Accept());
+                helper.PlayingFile += PlayingFile;
             }
         }
 
