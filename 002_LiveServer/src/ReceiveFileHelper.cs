@@ -67,7 +67,7 @@ namespace LiveServer
                         dataBufLen = remLen;
                     }
 
-                    if (gotSize >= fileSize)
+                    if (dataStream != null && gotSize >= fileSize)
                         break;
                 }
                 catch (Exception e)
