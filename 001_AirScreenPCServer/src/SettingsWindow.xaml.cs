@@ -438,7 +438,7 @@ namespace AirScreenPCServer
 
             // In Dev mode or once activated, the key entry and Activate button are hidden. Only
             // the status text remains.
-            if (AirScreenGlobalParameters.serverMode == AirScreenGlobalParameters.Mode.Dev || 
+            if (AirScreenGlobalParameters.serverMode == AirScreenPCServerMode.Dev || 
                 AirScreenGlobalParameters.licenseStatus == AirScreenGlobalParameters.LicenseStatus.Activated)
             {
                 KeyGrid.Visibility = Visibility.Collapsed;
@@ -450,7 +450,7 @@ namespace AirScreenPCServer
                 ActivateBtn.Visibility = Visibility.Visible;
             }
 
-            if(AirScreenGlobalParameters.serverMode == AirScreenGlobalParameters.Mode.Dev)
+            if(AirScreenGlobalParameters.serverMode == AirScreenPCServerMode.Dev)
             {
                 LicenseStatusBox.Text = "Dev";
             }
@@ -582,6 +582,8 @@ namespace AirScreenPCServer
             // refreshed so clients see the new code.
             AirScreenGlobalParameters.xmlPinCode = PinCodeBox.Text;
             NativeHelper.WriteConfigureXML("PinCode", PinCodeBox.Text);
+            Properties.Settings.Default.PinCode = PinCodeBox.Text;
+            Properties.Settings.Default.Save();
             AirScreenServerNet.Instance.ModifyBroadcastParameter();
             MessageBox.Show("The pincode has been reset.");
             (this.Owner as MainViewer).UpdateNetworkInterface();

@@ -1,5 +1,5 @@
-using Client;
-using ClientAnnotator;
+using static AirScreenPCServer.Control.Client;
+using static AirScreenPCServer.Control.ClientAnnotator;
 using System;
 using System.Collections.Generic;
 using System.Windows;
@@ -53,7 +53,7 @@ namespace AirScreenPCServer.Control
         /// </summary>
         public void SetRemoteShortcutType(ClientType type)
         {
-            if (type == ClientType.MicrosoftWin)
+            if (type == ClientType.Windows)
             {
                 couldSave = true;
                 this.AppleShortCut.Visibility = Visibility.Collapsed;

@@ -1,4 +1,3 @@
-using AirScreenPCServer.ClientListUI;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -24,6 +23,11 @@ namespace EvtaNix
             logTimer.Tick += logTimer_Tick;
             logTimer.Interval = new TimeSpan(0, 0, 0, 0, 50);
             logTimer.Start();
+        }
+
+        public AirScreenDebugCenter(Window owner) : this()
+        {
+            this.Owner = owner;
         }
 
         /// <summary>

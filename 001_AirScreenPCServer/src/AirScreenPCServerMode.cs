@@ -1,0 +1,13 @@
+namespace AirScreenPCServer
+{
+    /// <summary>
+    /// Server: plain server. ServerWithLive: started with -live, beside the live service. Dev: started
+    /// with -dev, for developers, with the license check off.
+    /// </summary>
+    public enum AirScreenPCServerMode
+    {
+        Server,
+        ServerWithLive,
+        Dev
+    }
+}
