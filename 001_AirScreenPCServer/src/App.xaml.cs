@@ -1,5 +1,9 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Windows;
+using AirScreenLib;
+using EvtaNix;
 using PQDaemon;
 
 namespace AirScreenPCServer
@@ -15,7 +19,9 @@ namespace AirScreenPCServer
         /// </summary>
         private AirScreenMonitorMutex monitorMutex = new AirScreenMonitorMutex();       // 监控mutex 前可带pq的挂掉重启
 
-        public DebugCenter debugCenter;
+        public AirScreenDebugCenter debugCenter;
+
+        internal ServerStatus serverStatus = new ServerStatus();
 
         protected override void OnStartup(StartupEventArgs e)
         {
@@ -77,7 +83,20 @@ namespace AirScreenPCServer
             
             PQTouchDeviceSTListener sTListener = new PQTouchDeviceSTListener(mainViewer); // 触摸服务监控
 
-            debugCenter = new DebugCenter(mainViewer);
+            debugCenter = new AirScreenDebugCenter(mainViewer);
+
+            AirScreenServerNet.Instance.Start();
+        }
+
+        /// <summary>
+        /// Starts the AirPlay daemon from the program's folder unless it already runs.
+        /// </summary>
+        public static void StartPQDaemon()
+        {
+            if (!NativeHelper.CheckProcessAlive("PQDaemon"))
+            {
+                Process.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PQDaemon.exe"));
+            }
         }
 
     }

@@ -84,6 +84,8 @@ namespace AirScreenPCServer
             dispatcherTimer.Start();
 
             isTreated = false;
+            ct = new CommandThread();
+            ChangeBackground(AirScreenGlobalParameters.xmlWallpaper);
         }
 
         private void AddClientHandler(Socket s)

@@ -60,6 +60,8 @@ namespace AirScreenPCServer
             udpSendServerInfoThread = new Thread(UdpSendServerInfoFunc);
             udpSendServerInfoThread.Name = "[AS] UDP Socket Send Server Info";
             udpSendServerInfoThread.Start();
+
+            new Thread(UdpSendRequestIPFunc) { Name = "[AS] UDP Socket Send Request IP" }.Start();
         }
 
         public void RefreshBroadcastNet()
