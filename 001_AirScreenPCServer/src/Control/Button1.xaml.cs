@@ -9,8 +9,7 @@ namespace AirScreenPCServer.Control
     public partial class Button1 : UserControl
     {
         /// <summary>
-        /// Empty placeholder control; its XAML holds only an empty grid and it has no behaviour of
-        /// its own.
+        /// Placeholder control; it has no behaviour of its own.
         /// </summary>
         public Button1()
         {

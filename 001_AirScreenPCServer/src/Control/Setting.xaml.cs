@@ -8,8 +8,7 @@ namespace AirScreenPCServer.Control
     public partial class Setting : UserControl
     {
         /// <summary>
-        /// Empty placeholder control; its XAML holds only an empty grid and it has no behaviour of
-        /// its own.
+        /// Placeholder control; it has no behaviour of its own.
         /// </summary>
         public Setting()
         {
