@@ -79,6 +79,7 @@ namespace AirScreenPCServer
                 try
                 {
                     UdpClient uc = new UdpClient();
+                    uc.EnableBroadcast = true;
                     uc.Connect(AirScreenGlobalParameters.xmlBroadcastNet[i], ListenPort);
 
                     sendNet.Add(uc);
@@ -94,6 +95,7 @@ namespace AirScreenPCServer
                 try
                 {
                     UdpClient uc = new UdpClient();
+                    uc.EnableBroadcast = true;
                     uc.Connect(n.BroadcastAddress, ListenPort);
 
                     sendNet.Add(uc);
