@@ -51,6 +51,7 @@ namespace AirScreenPCServer.Control
         public FullScreenClientDelegate FullScreenClientHandler;
         public DeleteClientDelegate DeleteClientHandler;
         public Socket socket;
+        public Int32 shareId;
         private Socket udpSocket;
 
         private string remoteIp;
@@ -107,6 +108,8 @@ namespace AirScreenPCServer.Control
             remoteIp = (socket.RemoteEndPoint as IPEndPoint).Address.ToString();
 
             Console.WriteLine("remoteIp = " + remoteIp);
+            shareId = socket.Handle.ToInt32();
+            UnityShareWrapper.AddClient(shareId, remoteIp);
 
             /// set events
             TheTop.FullScreenClient = new ClientTop.FullScreenClientDelegate(FullScreenClient);
@@ -976,6 +979,7 @@ namespace AirScreenPCServer.Control
             timer.Stop();
 
             TheViewer.Close();
+            UnityShareWrapper.RemoveClient(shareId);
 
             if (socket != null)
             {

@@ -180,7 +180,7 @@ namespace AirScreenPCServer.Control
         {
             Dispatcher.Invoke(DispatcherPriority.Send, new Action(() =>
             {
-                if (ClientImage.IsMouseOver)
+                if (IsMouseOver)
                     this.Cursor = c;
             }));
         }
@@ -281,6 +281,7 @@ namespace AirScreenPCServer.Control
 
                 containerBitmap.WritePixels(new System.Windows.Int32Rect(0, 0, width, height), data, stride, 0);
             }));
+            UnityShareWrapper.PutClientImage(client.shareId, width, height, stride * height, data);
         }
 
         private void GetNewCursorPosition(int x, int y)
