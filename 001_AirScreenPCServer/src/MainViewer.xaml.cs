@@ -70,6 +70,8 @@ namespace AirScreenPCServer
             if (AirScreenGlobalParameters.xmlClientView == "4")
             {
                 viewMode = ViewMode.Four;
+                EightModeButton.Visibility = Visibility.Collapsed;
+                FourModeButton.Visibility = Visibility.Visible;
             }
             else
             {
@@ -91,9 +93,13 @@ namespace AirScreenPCServer
         private void AddClientHandler(Socket s)
         {
             // Invoke blocks the calling thread until the client has been placed. A null socket
-            // adds nothing.
+            // adds nothing, and a connection that finds every tile taken is closed.
             Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, (Action)(() => {
-                if (s != null)
+                if (s != null && !ViewContainer.Children.OfType<Block2>().Any())
+                {
+                    s.Close();
+                }
+                else if (s != null)
                 {
                     Client c = new Client(s, null);
                     GSet.ClientList.Add(c);
@@ -117,9 +123,7 @@ namespace AirScreenPCServer
                     c.ThumbnailClientHandler += ThumbnailClient;
                     c.FullScreenClientHandler += FullScreenClient;
                     c.DeleteClientHandler += DeleteClient;
-                    // Insert only gives the client a tile if an empty Block2 remains. Without one,
-                    // the client is in ClientList but has no entry in clientViewInfoDict and is
-                    // not on the canvas.
+                    // An empty Block2 remains here, so Insert always gives the client a tile.
                     Insert(c);
                 }
                 
@@ -498,7 +502,7 @@ namespace AirScreenPCServer
 
                 
             }
-            // Nothing happens when every tile is taken.
+            // AddClientHandler closes a connection when every tile is taken, so a tile is found here.
             fe = null;
 
         }
@@ -719,6 +723,9 @@ namespace AirScreenPCServer
                 viewMode = mode;
                 if (viewMode == ViewMode.Eight)
                 {
+                    AirScreenGlobalParameters.xmlClientView = "8";
+                    EightModeButton.Visibility = Visibility.Visible;
+                    FourModeButton.Visibility = Visibility.Collapsed;
                     foreach (Client c in GSet.ClientList)
                     {
                         c.AlwaysHdVideo = false;
@@ -728,6 +735,9 @@ namespace AirScreenPCServer
                 }
                 else if (viewMode == ViewMode.Four)
                 {
+                    AirScreenGlobalParameters.xmlClientView = "4";
+                    EightModeButton.Visibility = Visibility.Collapsed;
+                    FourModeButton.Visibility = Visibility.Visible;
                     foreach (Client c in GSet.ClientList)
                     {
                         c.AlwaysHdVideo = true;
@@ -853,15 +863,11 @@ namespace AirScreenPCServer
         private void EightModeButton_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             ChangeView(ViewMode.Four);
-            EightModeButton.Visibility = Visibility.Collapsed;
-            FourModeButton.Visibility = Visibility.Visible;
         }
 
         private void FourModeButton_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             ChangeView(ViewMode.Eight);
-            EightModeButton.Visibility = Visibility.Visible;
-            FourModeButton.Visibility = Visibility.Collapsed;
         }
     }
 }
