@@ -18,6 +18,8 @@ namespace AirScreenPCServer
         #region ButtonMouseEvent
         private void btn_MouseDown(object sender, MouseButtonEventArgs e)
         {
+            // Handled here, the title bar's DragMove does not start and swallow the mouse-up.
+            e.Handled = true;
         }
 
         private void btn_MouseEnter(object sender, MouseEventArgs e)

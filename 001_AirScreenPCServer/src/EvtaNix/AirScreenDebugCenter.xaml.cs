@@ -31,6 +31,15 @@ namespace EvtaNix
         }
 
         /// <summary>
+        /// Closing only hides the window, so PQSWD + Return can show it again.
+        /// </summary>
+        protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+        {
+            e.Cancel = true;
+            this.Hide();
+        }
+
+        /// <summary>
         /// These setters may be called from any thread; BeginInvoke moves the update onto the UI
         /// thread without waiting.
         /// </summary>
