@@ -17,9 +17,12 @@ namespace EvtaNix
         private System.Windows.Threading.DispatcherTimer logTimer = new System.Windows.Threading.DispatcherTimer();
         private Queue<string> logQueue = new Queue<string>();
         internal bool drawOnDebugWindow = false;
+        // IsVisible may be read on the UI thread only, so LogData reads this copy of it.
+        private bool isShown = false;
         public AirScreenDebugCenter()
         {
             this.InitializeComponent();
+            IsVisibleChanged += (sender, e) => isShown = (bool)e.NewValue;
             logTimer.Tick += logTimer_Tick;
             logTimer.Interval = new TimeSpan(0, 0, 0, 0, 50);
             logTimer.Start();
@@ -100,7 +103,7 @@ namespace EvtaNix
             lock (this)
             {
                 // Logs arriving while the window is hidden are dropped rather than kept.
-                if (this.IsVisible)
+                if (isShown)
                 {
                     logQueue.Enqueue(tag + ", " + log);
                 }
