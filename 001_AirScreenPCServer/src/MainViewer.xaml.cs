@@ -657,18 +657,20 @@ namespace AirScreenPCServer
             this.UpdateLayout();
         }
         /// <summary>
-        /// Clicks on empty tiles behave like the title bar, so the window can be dragged or
-        /// maximized from them.
+        /// Left clicks on empty tiles behave like the title bar, so the window can be dragged or
+        /// maximized from them; a release on an empty tile opens the settings.
         /// </summary>
         private void Block2_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            TitleBar_MouseLeftButtonDown(sender, e);
+            if (e.ChangedButton == MouseButton.Left)
+            {
+                TitleBar_MouseLeftButtonDown(sender, e);
+            }
         }
 
         private void Block2_MouseUp(object sender, MouseButtonEventArgs e)
         {
             SettingsButton_MouseUp(sender, e);
-            CloseButton_MouseUp(sender, e);
         }
 
         private void MainViewer_SizeChanged(object sender, SizeChangedEventArgs e)
@@ -716,9 +718,13 @@ namespace AirScreenPCServer
              
         }
 
+        /// <summary>
+        /// The view does not switch to four tiles while more than four clients are connected, as
+        /// that view has no tile for the others.
+        /// </summary>
         public void ChangeView(ViewMode mode)
         {
-            if (mode != viewMode)
+            if (mode != viewMode && !(mode == ViewMode.Four && GSet.ClientList.Count > 4))
             {
                 viewMode = mode;
                 if (viewMode == ViewMode.Eight)
