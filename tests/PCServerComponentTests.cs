@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
+using System.Threading;
 using System.Windows;
 using AirScreenPCServer;
 using AirScreenPCServer.Control;
@@ -50,6 +52,18 @@ namespace Tests
             Assert.Equal(new List<object> { 1, "b" }, (List<object>)inner["list"]);
 
             Assert.Throws<ArgumentException>(() => LoadPList("<key>when</key><date>2020-01-01T00:00:00Z</date>"));
+
+            // A plist writes reals with a point, whatever the machine's locale.
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(1.5f, LoadPList("<key>rate</key><real>1.5</real>")["rate"]);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -91,6 +105,11 @@ namespace Tests
             Assert.Equal(2, move.pointCount);
             Assert.Equal(10, move.moveDx);
             Assert.Equal(20, move.moveDy);
+
+            // One finger lifts and another touches down: the new pair starts from its own centre.
+            two.GetGesture(2, new Point(200, 100), SimpleTouchType.Up);
+            Assert.Equal(SimpleGestureType.None, two.GetGesture(3, new Point(400, 300), SimpleTouchType.Down).type);
+            Assert.Equal(5, two.GetGesture(3, new Point(410, 300), SimpleTouchType.Move).moveDx);
 
             SimpleGestureRecognition five = new SimpleGestureRecognition();
             SimpleTouchGesture last = null;

@@ -64,6 +64,8 @@ namespace AirScreenPCServer
 
                 if (touchPoints.Count > 1)
                 {
+                    // Each new finger changes the pair, so the centre history starts again.
+                    centerPoint.Clear();
                     for (int i = 0; i < touchPoints.Count; i++)
                     {
                         touchPoints[i].type = SimplePointType.Multi;

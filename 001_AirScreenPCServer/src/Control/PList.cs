@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -86,11 +87,11 @@ namespace AirScreenPCServer.Control
                 case "string":
                     return val.Value;
                 case "integer":
-                    // Both parses use the current culture, so under a comma-decimal locale "1.5"
-                    // fails or is misread; an integer outside the Int32 range throws.
-                    return Int32.Parse(val.Value);
+                    // Both parses use the invariant culture, as a plist writes numbers the same
+                    // way on every machine; an integer outside the Int32 range throws.
+                    return Int32.Parse(val.Value, CultureInfo.InvariantCulture);
                 case "real":
-                    return float.Parse(val.Value);
+                    return float.Parse(val.Value, CultureInfo.InvariantCulture);
                 case "true":
                     return true;
                 case "false":
