@@ -126,10 +126,20 @@ namespace AirScreenPCServer
                 }
             }
 
-            udpSendServerInfoThreadAlive = true;
-            udpSendServerInfoThread = new Thread(UdpSendServerInfoFunc);
-            udpSendServerInfoThread.Name = "[AS] UDP Socket Send Server Info";
-            udpSendServerInfoThread.Start();
+            foreach (UdpClient uc in sendNet)
+            {
+                uc.Close();
+            }
+
+            // RefreshBroadcastNet stops this thread to start it again with the new nets; Close
+            // stops the listener too, and then nothing starts again.
+            if (udpListenClientInfoThreadAlive)
+            {
+                udpSendServerInfoThreadAlive = true;
+                udpSendServerInfoThread = new Thread(UdpSendServerInfoFunc);
+                udpSendServerInfoThread.Name = "[AS] UDP Socket Send Server Info";
+                udpSendServerInfoThread.Start();
+            }
         }
 
         public void Close()
@@ -157,10 +167,20 @@ namespace AirScreenPCServer
 
             byte[] receiveBytes = new byte[65536];
             IPEndPoint remoteIpEndPoint = new IPEndPoint(IPAddress.Any, 0);
+            // Receive gives up every second, so the loop sees when Close clears the flag.
+            uc.Client.ReceiveTimeout = CommonConstant.TimeInterval_1000_Millisecond;
 
             while (udpListenClientInfoThreadAlive)
             {
-                receiveBytes = uc.Receive(ref remoteIpEndPoint);
+                try
+                {
+                    receiveBytes = uc.Receive(ref remoteIpEndPoint);
+                }
+                catch (SocketException)
+                {
+                    // a timeout, or a reset reported for an earlier reply
+                    continue;
+                }
                 int length = receiveBytes.Length;
 
                 if (length >= 8)
@@ -203,12 +223,17 @@ namespace AirScreenPCServer
                         case DiscoverRequestServerName:
                             {
                                 // client device requests the server name.
-                                uc.Send(sendBuffer, sendBuffer.Length, remoteIpEndPoint);
+                                lock (obj)
+                                {
+                                    uc.Send(sendBuffer, sendBuffer.Length, remoteIpEndPoint);
+                                }
                             }
                             break;
                     }
                 }
             }
+
+            uc.Close();
         }
 
         public void ReverseConnectToClient(IPAddress ipa, string pinCode)
@@ -225,6 +250,7 @@ namespace AirScreenPCServer
                 Array.Copy(pinBytes, 0, dataBytes, 8, pinBytes.Length);
 
                 sendRequest.Send(dataBytes, dataBytes.Length, clientNetAddress);
+                sendRequest.Close();
             }
             catch (Exception ex)
             {
