@@ -271,8 +271,9 @@ namespace AirScreenPCServer.Control
                     {
                         fw = fileQueue.Dequeue();
                     }
-                    else
+                    else if (isAlive)
                     {
+                        // Dispose pulses the queue, so the thread also wakes to end.
                         Monitor.Wait(fileQueue);
                     }
                 }
@@ -920,7 +921,7 @@ namespace AirScreenPCServer.Control
                     }
                     catch (Exception) 
                     {
-                        
+                        dataSocket.Close();
                     }
                 }
 
@@ -931,8 +932,9 @@ namespace AirScreenPCServer.Control
                         tlvListCopy = new List<TlvWrapper>(tlvList);
                         tlvList.Clear();
                     }
-                    else
+                    else if (isAlive)
                     {
+                        // Dispose pulses the list, so the thread also wakes to end.
                         Monitor.Wait(tlvList);
                     }
                 }
@@ -971,6 +973,11 @@ namespace AirScreenPCServer.Control
                     tlvListCopy = null;
                 }
             }
+
+            if (dataSocket != null)
+            {
+                dataSocket.Close();
+            }
         }
 
         public void Dispose()
@@ -983,7 +990,24 @@ namespace AirScreenPCServer.Control
 
             if (socket != null)
             {
+                socket.Close();
                 socket = null;
+            }
+
+            lock (fileQueue)
+            {
+                Monitor.Pulse(fileQueue);
+            }
+
+            lock (tlvList)
+            {
+                Monitor.Pulse(tlvList);
+            }
+
+            // files still being received stay as far as they got
+            foreach (FileWrapper fw in fileDict.Values)
+            {
+                fw.Close();
             }
 
             if (udpSocket != null)

@@ -201,6 +201,7 @@ namespace AirScreenPCServer.Control
         public void ReleaseViewer()
         {
             this.isAlive = false;
+            this.touchTimer.Stop();
             this.DeactiveKeyTouchHook();
             System.Threading.Thread.Sleep(200);
             try
@@ -224,6 +225,10 @@ namespace AirScreenPCServer.Control
             this.timer.Stop();
             this.audioProvider = null;
             this.audioFormat = null;
+            if (this.audioOut != null)
+            {
+                this.audioOut.Dispose();
+            }
             this.audioOut = null;
             containerBitmap = null;
             lock (this.videoQueue)
@@ -349,6 +354,8 @@ namespace AirScreenPCServer.Control
                 catch (Exception error)
                 {
             		Console.WriteLine(error.ToString());
+                    // no output for this format yet, so the next frame tries again
+                    this.audioRate = 0;
                 }
             }
             else
@@ -901,6 +908,10 @@ namespace AirScreenPCServer.Control
             this.timer.Stop();
             this.audioProvider = null;
             this.audioFormat = null;
+            if (this.audioOut != null)
+            {
+                this.audioOut.Dispose();
+            }
             this.audioOut = null;
             containerBitmap = null;
             lock (this.videoQueue)
