@@ -65,6 +65,9 @@ namespace AirScreenPCServer
         {
             InfoTip a = new InfoTip();
             a.tbText.Text = info;
+            // The window is not laid out before it is shown, so the text is measured here.
+            a.tbText.Measure(new Size(a.Width, double.PositiveInfinity));
+            a.tbText.Arrange(new Rect(a.tbText.DesiredSize));
             if (a.tbText.ActualHeight > 86)
             {
                 a.Height = a.Height + (a.tbText.ActualHeight - 86);
@@ -76,6 +79,9 @@ namespace AirScreenPCServer
         {
             InfoTip a = new InfoTip();
             a.tbText.Text = info;
+            // The window is not laid out before it is shown, so the text is measured here.
+            a.tbText.Measure(new Size(a.Width, double.PositiveInfinity));
+            a.tbText.Arrange(new Rect(a.tbText.DesiredSize));
             if (a.tbText.ActualHeight > 86)
             {
                 a.Height = a.Height + (a.tbText.ActualHeight - 86);

@@ -155,10 +155,6 @@ namespace AirScreenPCServer
             NativeHelper.WriteConfigureXML("FileSharingToggle", AirScreenGlobalParameters.xmlFileSharingToggle ? "True" : "False");
             NativeHelper.WriteConfigureXML("FileSharingFolder", AirScreenGlobalParameters.xmlFileSharingFolder);
             NativeHelper.WriteConfigureXML("NetworkInterface", AirScreenGlobalParameters.xmlNetworkInterfaceIp);
-
-            // These detach the handlers that InitSettings attached.
-            WallpaperCheckBox.Checked -= WallpaperCheckBox_Checked;
-            WallpaperCheckBox.Unchecked -= WallpaperCheckBox_Unchecked;
         }
 
         private void TitleBar_MouseDown(object sender, MouseButtonEventArgs e)
@@ -304,6 +300,10 @@ namespace AirScreenPCServer
 
         private void SettingsWindow_Closed(object sender, EventArgs e)
         {
+            // These detach the handlers that InitSettings attached.
+            WallpaperCheckBox.Checked -= WallpaperCheckBox_Checked;
+            WallpaperCheckBox.Unchecked -= WallpaperCheckBox_Unchecked;
+
             try
             {
                 // All settings are persisted when the window closes. A write failure is shown as a

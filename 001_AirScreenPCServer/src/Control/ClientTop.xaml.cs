@@ -58,6 +58,11 @@ namespace AirScreenPCServer.Control
             }
             isClickPressed = false;
         }
+
+        private void Background_MouseLeave(object sender, MouseEventArgs e)
+        {
+            isClickPressed = false;
+        }
         private bool isCloseClickPressed;
         private void Close_MouseDown(object sender, MouseButtonEventArgs e)
         {
