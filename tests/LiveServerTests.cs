@@ -79,6 +79,35 @@ namespace Tests
             }
             Assert.Equal(2, Directory.GetFiles(folder).Length);
             Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(folder), "escape.264")));
+
+            // A record the helper cannot handle, here data before any file was created, ends the
+            // connection instead of being read again and again.
+            Socket[] stray = ConnectedPair();
+            ReceiveFileHelper strayHelper = new ReceiveFileHelper(stray[0]);
+            ManualResetEvent ended = new ManualResetEvent(false);
+            strayHelper.PlayingFile += name => ended.Set();
+            stray[1].Send(Message(FileWrite, 0, null, new byte[100]));
+            Assert.True(ended.WaitOne(5000));
+            stray[1].Close();
+
+            // The progress of a file over 21 MB stays a percentage.
+            int size = 22000000, lastProgress = -1;
+            bool progressInRange = true;
+            Socket[] big = ConnectedPair();
+            ReceiveFileHelper bigHelper = new ReceiveFileHelper(big[0]);
+            ManualResetEvent bigDone = new ManualResetEvent(false);
+            bigHelper.UpdateFileListItemProgress += (name, value) => { progressInRange &= value >= 0 && value <= 100; lastProgress = value; };
+            bigHelper.PlayingFile += name => bigDone.Set();
+            big[1].Send(Message(FileCreate, 8, size, Encoding.UTF8.GetBytes("long.264")));
+            byte[] part = Message(FileWrite, 8, null, new byte[1000000]);
+            for (int sent = 0; sent < size; sent += 1000000)
+            {
+                big[1].Send(part);
+            }
+            Assert.True(bigDone.WaitOne(10000));
+            Assert.True(progressInRange);
+            Assert.Equal(100, lastProgress);
+            big[1].Close();
             Directory.Delete(folder, true);
         }
 

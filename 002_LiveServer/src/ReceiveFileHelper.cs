@@ -72,7 +72,10 @@ namespace LiveServer
                 }
                 catch (Exception e)
                 {
+                    // A record that cannot be handled would be parsed again and again, so the
+                    // transfer ends here.
                     Console.WriteLine(e.Message);
+                    break;
                 }
             }
 
@@ -81,9 +84,9 @@ namespace LiveServer
                 if (fileSocket.Connected)
                 {
                     fileSocket.Disconnect(true);
-                    fileSocket.Close();
-                    fileSocket.Dispose();
                 }
+                fileSocket.Close();
+                fileSocket.Dispose();
                 Console.WriteLine("ReceiveFileProc socket closed");
             }
             catch (Exception e)
@@ -150,7 +153,7 @@ namespace LiveServer
                 Console.WriteLine("count = " + dataLen);
                 if (UpdateFileListItemProgress != null)
                 {
-                    UpdateFileListItemProgress(fileName, gotSize * 100 / fileSize);
+                    UpdateFileListItemProgress(fileName, (int)((long)gotSize * 100 / fileSize));
                 }
             }
         }
