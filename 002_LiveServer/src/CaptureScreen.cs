@@ -133,6 +133,7 @@ namespace LiveServer
             if (screen.Bounds.Size != screenImg.Size)
             {
                 graphScreenImg.Dispose();
+                screenImg.Dispose();
 
                 screenImg = new System.Drawing.Bitmap(screen.Bounds.Size.Width, screen.Bounds.Size.Height);
                 graphScreenImg = System.Drawing.Graphics.FromImage(screenImg);
@@ -271,7 +272,14 @@ namespace LiveServer
                 }
                 else
 				{
-                    duplicatedOutput.ReleaseFrame();
+                    try
+                    {
+                        duplicatedOutput.ReleaseFrame();
+                    }
+                    catch (SharpDXException)
+                    {
+                        // no frame was held, so there was none to release
+                    }
                 }
                 return false;
             }
@@ -308,19 +316,26 @@ namespace LiveServer
 		{
 			if(duplicateFrameInformation.AccumulatedFrames > 0)
 			{
-                device.ImmediateContext.CopyResource(screenResource.QueryInterface<SharpDX.Direct3D11.Resource>(), screenTexture);
+                using (SharpDX.Direct3D11.Resource frameResource = screenResource.QueryInterface<SharpDX.Direct3D11.Resource>())
+                {
+                    device.ImmediateContext.CopyResource(frameResource, screenTexture);
+                }
                 screenSurface = screenTexture.QueryInterface<Surface>();
                 DataRectangle dataRect = screenSurface.Map(SharpDX.DXGI.MapFlags.Read, out dataStream);
 
 				lock (this)
 				{
-					System.Runtime.InteropServices.Marshal.Copy(dataStream.DataPointer, data, 0, (Int32)dataStream.Length);
-					width = texdes.Width;
-					height = texdes.Height;
-					stride = dataRect.Pitch;
-					frameIndex = 0;
+					// A screen larger than the buffer gives no frame, as in GDICaptureScreen.
+					if (dataStream.Length <= data.Length)
+					{
+						System.Runtime.InteropServices.Marshal.Copy(dataStream.DataPointer, data, 0, (Int32)dataStream.Length);
+						width = texdes.Width;
+						height = texdes.Height;
+						stride = dataRect.Pitch;
+						frameIndex = 0;
 
-					Monitor.Pulse(this);
+						Monitor.Pulse(this);
+					}
 				}
 
                 dataStream.Close();

@@ -164,8 +164,9 @@ namespace LiveServer
                 captureScreen.frameRate = 30;
                 captureScreen.Start();
             }
-            else if (v.Contains("6.1"))
+            else
             {
+                // 6.1 and every other version capture through GDI.
                 captureScreen = new GDICaptureScreen();
                 captureScreen.Start();
             }
@@ -631,6 +632,7 @@ namespace LiveServer
 			catch (System.Exception ex) {
 				System.Console.WriteLine(ex.Message);
 			}
+			client.Close();
 
         }
 
