@@ -46,7 +46,7 @@ namespace AirScreenPCServer
 
             if (pinBytes.Length > 0)
             {
-                sendBuffer[8 + serverNameBytes.Length] = (byte)0;
+                sendBuffer[8 + serverNameBytes.Length] = 0;
                 Array.Copy(pinBytes, 0, sendBuffer, 8 + serverNameBytes.Length + 1, pinBytes.Length);
             }
 
@@ -281,7 +281,7 @@ namespace AirScreenPCServer
 
                 if (pinBytes.Length > 0)
                 {
-                    sendBuffer[8 + serverNameBytes.Length] = (byte)0;
+                    sendBuffer[8 + serverNameBytes.Length] = 0;
                     Array.Copy(pinBytes, 0, sendBuffer, 8 + serverNameBytes.Length + 1, pinBytes.Length);
                 }
             }

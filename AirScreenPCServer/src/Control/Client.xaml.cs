@@ -814,15 +814,15 @@ namespace AirScreenPCServer.Control
             if (mode == VideoMode.Hd)
             {
                 Array.Copy(BitConverter.GetBytes((Int32)AirScreenGlobalParameters.PacketType.ASPT_TLV_SET_VIDEO_MODE), 0, buffer, 0, 4);
-                Array.Copy(BitConverter.GetBytes((Int32)12), 0, buffer, 4, 4);
-                Array.Copy(BitConverter.GetBytes((Int32)BitmapWidth), 0, buffer, 8, 4);
+                Array.Copy(BitConverter.GetBytes(12), 0, buffer, 4, 4);
+                Array.Copy(BitConverter.GetBytes(BitmapWidth), 0, buffer, 8, 4);
                 SendTLV(buffer, 12);
             }
             else if (mode == VideoMode.Jpeg)
             {
                 Array.Copy(BitConverter.GetBytes((Int32)AirScreenGlobalParameters.PacketType.ASPT_TLV_SET_VIDEO_MODE), 0, buffer, 0, 4);
-                Array.Copy(BitConverter.GetBytes((Int32)12), 0, buffer, 4, 4);
-                Array.Copy(BitConverter.GetBytes((Int32)0), 0, buffer, 8, 4);
+                Array.Copy(BitConverter.GetBytes(12), 0, buffer, 4, 4);
+                Array.Copy(BitConverter.GetBytes(0), 0, buffer, 8, 4);
                 SendTLV(buffer, 12);
             }
         }

@@ -513,45 +513,45 @@ namespace AirScreenPCServer.Control
             // zeroed, so a type without a branch, such as Idle, sends code 0, the same bytes as
             // Esc.
             byte[] b = new byte[12];
-            Array.Copy(BitConverter.GetBytes((int)0x50510002), 0, b, 0, 4);
-            Array.Copy(BitConverter.GetBytes((int)b.Length), 0, b, 0 + 4, 4);
+            Array.Copy(BitConverter.GetBytes(0x50510002), 0, b, 0, 4);
+            Array.Copy(BitConverter.GetBytes(b.Length), 0, b, 4, 4);
 
             if (type == RemoteOperationType.Esc)
             {
-                Array.Copy(BitConverter.GetBytes((int)0), 0, b, 0 + 4 + 4, 4);
+                Array.Copy(BitConverter.GetBytes(0), 0, b, 8, 4);
             }
             else if (type == RemoteOperationType.WinExplorer)
             {
-                Array.Copy(BitConverter.GetBytes((int)1), 0, b, 0 + 4 + 4, 4);
+                Array.Copy(BitConverter.GetBytes(1), 0, b, 8, 4);
             }
             else if (type == RemoteOperationType.WinWindow)
             {
-                Array.Copy(BitConverter.GetBytes((int)7), 0, b, 0 + 4 + 4, 4);
+                Array.Copy(BitConverter.GetBytes(7), 0, b, 8, 4);
             }
             else if (type == RemoteOperationType.Enter)
             {
-                Array.Copy(BitConverter.GetBytes((int)4), 0, b, 0 + 4 + 4, 4);
+                Array.Copy(BitConverter.GetBytes(4), 0, b, 8, 4);
             }
             else if (type == RemoteOperationType.Left)
             {
-                Array.Copy(BitConverter.GetBytes((int)6), 0, b, 0 + 4 + 4, 4);
+                Array.Copy(BitConverter.GetBytes(6), 0, b, 8, 4);
             }
             else if (type == RemoteOperationType.Right)
             {
-                Array.Copy(BitConverter.GetBytes((int)5), 0, b, 0 + 4 + 4, 4);
+                Array.Copy(BitConverter.GetBytes(5), 0, b, 8, 4);
             }
 
             else if (type == RemoteOperationType.MacMissionControl)
             {
-                Array.Copy(BitConverter.GetBytes((int)8), 0, b, 0 + 4 + 4, 4);
+                Array.Copy(BitConverter.GetBytes(8), 0, b, 8, 4);
             }
             else if (type == RemoteOperationType.MacLaunchpad)
             {
-                Array.Copy(BitConverter.GetBytes((int)9), 0, b, 0 + 4 + 4, 4);
+                Array.Copy(BitConverter.GetBytes(9), 0, b, 8, 4);
             }
             else if (type == RemoteOperationType.MacFullScreen)
             {
-                Array.Copy(BitConverter.GetBytes((int)10), 0, b, 0 + 4 + 4, 4);
+                Array.Copy(BitConverter.GetBytes(10), 0, b, 8, 4);
             }
             if (SendTLV != null)
             {
