@@ -35,7 +35,6 @@ namespace AirScreenPCServer
         /// with the order of the children.
         /// </summary>
         private Dictionary<Client, ClientViewInfo> clientViewInfoDict = new Dictionary<Client, ClientViewInfo>(); 
-        private bool isTreated;
         private CommandThread ct;
 
         private Storyboard clientStoryboard;
@@ -85,7 +84,6 @@ namespace AirScreenPCServer
             dispatcherTimer.Tick += new EventHandler(Timer_Tick);
             dispatcherTimer.Start();
 
-            isTreated = false;
             ct = new CommandThread();
             ChangeBackground(AirScreenGlobalParameters.xmlWallpaper);
         }
@@ -274,7 +272,7 @@ namespace AirScreenPCServer
                 NetFwTypeLib.INetFwMgr mgr = Activator.CreateInstance(netFwMgrType) as NetFwTypeLib.INetFwMgr;
                 string process = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
 
-                object enalbed, needWindowsNotify; ;
+                object enalbed, needWindowsNotify;
                 mgr.IsPortAllowed(process, NetFwTypeLib.NET_FW_IP_VERSION_.NET_FW_IP_VERSION_V4, 17000, null, NetFwTypeLib.NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP, out enalbed, out needWindowsNotify);
 
                 // The comparison is true only when the returned object is a boxed false.
@@ -283,7 +281,7 @@ namespace AirScreenPCServer
                     firewallStatus.Visibility = Visibility.Visible;
                 }
             }
-            catch (Exception exc)
+            catch (Exception)
             {
                 firewallStatus.Visibility = Visibility.Visible;
             }
@@ -437,7 +435,6 @@ namespace AirScreenPCServer
 
                 Storyboard.SetTarget(storyboard, c);
                 storyboard.Begin();
-                isTreated = true;
 
                 // insert empty block
                 Block2 insertBlock = new Block2();
@@ -474,6 +471,7 @@ namespace AirScreenPCServer
                     break;
                 }
             }
+            // AddClientHandler closes a connection when every tile is taken, so a tile is found here.
             if (fe != null)
             {
 
@@ -502,8 +500,6 @@ namespace AirScreenPCServer
 
                 
             }
-            // AddClientHandler closes a connection when every tile is taken, so a tile is found here.
-            fe = null;
 
         }
         private void Delete(Client client)
@@ -522,7 +518,6 @@ namespace AirScreenPCServer
             clientViewInfoDict.Remove(client);
             
             client.Dispose();
-            client = null;
         }
         
         /// <summary>
@@ -798,12 +793,9 @@ namespace AirScreenPCServer
             ViewContainer.Children.Remove(c);
 
             GSet.ClientList.Remove(c);
-            ClientViewInfo info = clientViewInfoDict[c];
-
             clientViewInfoDict.Remove(c);
 
             c.Dispose();
-            c = null;
         }
 
         /// <summary>

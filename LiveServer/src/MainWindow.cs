@@ -241,7 +241,7 @@ namespace LiveServer
                             if (h264Encoder.h264DataSize > 0)
                             {
                                 clientList.RemoveAll((ClientNet item) => { return !item.Alive; });
-                                Globals.hasClients = (clientList.Count == 0) ? false : true;
+                                Globals.hasClients = clientList.Count != 0;
                                 currentConnections = clientList.Count;
 
                                 foreach (ClientNet c in clientList)
@@ -435,10 +435,7 @@ namespace LiveServer
 
         BitmapSource WrapperImageData(int width, int height, int stride, byte[] data)
         {
-            double DpiX = 96.0;
-            double DpiY = 96.0;
-            System.Windows.Media.PixelFormat PF = System.Windows.Media.PixelFormats.Rgb24;
-            return BitmapSource.Create(width, height, DpiX, DpiY, PF, null, data, stride);
+            return BitmapSource.Create(width, height, 96.0, 96.0, PixelFormats.Rgb24, null, data, stride);
         }
 
 

@@ -40,8 +40,8 @@ namespace AirScreenPCServer.Control
             this.vlcPlayer = new VlcControl();
             grid.Children.Add(vlcPlayer);
 
-            System.Windows.Data.Binding videoSourceBinding = new System.Windows.Data.Binding("VideoSource"); ;
-            videoSourceBinding.Source = this.vlcPlayer; ;
+            System.Windows.Data.Binding videoSourceBinding = new System.Windows.Data.Binding("VideoSource");
+            videoSourceBinding.Source = this.vlcPlayer;
             this.videoTargetImage.SetBinding(System.Windows.Controls.Image.SourceProperty, videoSourceBinding);
 
 

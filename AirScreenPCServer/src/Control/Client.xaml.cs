@@ -486,7 +486,6 @@ namespace AirScreenPCServer.Control
                     {
                         fileDict.Remove(id);
                         fw.Close();
-                        fw = null;
                     }
                 }
             }

@@ -404,7 +404,6 @@ namespace AirScreenPCServer.Control
 
                     this.PlayAudioFrame(sampleRate, sampleChannels, sampleBits, pcm, pcmSize);
                 }
-                af = null;
             }
         }
 

@@ -73,8 +73,7 @@ namespace AirScreenPCServer.Control
 
             foreach (var element in elements)
             {
-                var newVal = ParseValue(element);
-                array.Add(newVal);
+                array.Add(ParseValue(element));
             }
 
             return array;
@@ -101,8 +100,7 @@ namespace AirScreenPCServer.Control
                     Parse(dict, val.Elements());
                     return dict;
                 case "array":
-                    var array = ParseArray(val.Elements());
-                    return array;
+                    return ParseArray(val.Elements());
                 default:
                     // Element types such as date and data are rejected with this exception rather
                     // than skipped.
