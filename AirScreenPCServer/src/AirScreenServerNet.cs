@@ -10,7 +10,7 @@ namespace AirScreenPCServer
     /// </summary>
     class AirScreenServerNet
     {
-        const int ListenPort = 17000;
+        public const int ListenPort = 17000;
 
         public static readonly AirScreenServerNet Instance = new AirScreenServerNet();
 

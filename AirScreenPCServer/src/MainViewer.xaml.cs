@@ -273,7 +273,7 @@ namespace AirScreenPCServer
                 string process = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
 
                 object enalbed, needWindowsNotify;
-                mgr.IsPortAllowed(process, NetFwTypeLib.NET_FW_IP_VERSION_.NET_FW_IP_VERSION_V4, 17000, null, NetFwTypeLib.NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP, out enalbed, out needWindowsNotify);
+                mgr.IsPortAllowed(process, NetFwTypeLib.NET_FW_IP_VERSION_.NET_FW_IP_VERSION_V4, AirScreenServerNet.ListenPort, null, NetFwTypeLib.NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP, out enalbed, out needWindowsNotify);
 
                 // The comparison is true only when the returned object is a boxed false.
                 if (enalbed as bool? == false)

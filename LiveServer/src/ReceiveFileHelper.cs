@@ -106,7 +106,7 @@ namespace LiveServer
 
         int ParseTlv(byte[] buf, int len)
         {
-            if (len >= 8)
+            if (len >= TLV_HEAD_LENGTH)
             {
                 int type = BitConverter.ToInt32(buf, 0);
                 int length = BitConverter.ToInt32(buf, 4);

@@ -685,7 +685,7 @@ namespace AirScreenPCServer.Control
                     {
                         SocketException se = e as SocketException;
 
-                        if (se.ErrorCode == 10054)
+                        if (se.SocketErrorCode == SocketError.ConnectionReset)
                         {
                             socket.Close();
                         }
