@@ -63,32 +63,32 @@ namespace AirScreenPCServer
 
         public static void Show(string info)
         {
-            InfoTip a = new InfoTip();
-            a.tbText.Text = info;
+            InfoTip tip = new InfoTip();
+            tip.tbText.Text = info;
             // The window is not laid out before it is shown, so the text is measured here.
-            a.tbText.Measure(new Size(a.Width, double.PositiveInfinity));
-            a.tbText.Arrange(new Rect(a.tbText.DesiredSize));
-            if (a.tbText.ActualHeight > 86)
+            tip.tbText.Measure(new Size(tip.Width, double.PositiveInfinity));
+            tip.tbText.Arrange(new Rect(tip.tbText.DesiredSize));
+            if (tip.tbText.ActualHeight > 86)
             {
-                a.Height = a.Height + (a.tbText.ActualHeight - 86);
+                tip.Height = tip.Height + (tip.tbText.ActualHeight - 86);
             }
-            a.ShowDialog();
+            tip.ShowDialog();
         }
 
         public static void Show(string info, string title)
         {
-            InfoTip a = new InfoTip();
-            a.tbText.Text = info;
+            InfoTip tip = new InfoTip();
+            tip.tbText.Text = info;
             // The window is not laid out before it is shown, so the text is measured here.
-            a.tbText.Measure(new Size(a.Width, double.PositiveInfinity));
-            a.tbText.Arrange(new Rect(a.tbText.DesiredSize));
-            if (a.tbText.ActualHeight > 86)
+            tip.tbText.Measure(new Size(tip.Width, double.PositiveInfinity));
+            tip.tbText.Arrange(new Rect(tip.tbText.DesiredSize));
+            if (tip.tbText.ActualHeight > 86)
             {
-                a.Height = a.Height + (a.tbText.ActualHeight - 86);
+                tip.Height = tip.Height + (tip.tbText.ActualHeight - 86);
             }
-            a.tbTitle.Text = title;
+            tip.tbTitle.Text = title;
 
-            a.ShowDialog();
+            tip.ShowDialog();
         }
     }
 }

@@ -35,14 +35,14 @@ namespace AirScreenPCServer
         /// with the order of the children.
         /// </summary>
         private Dictionary<Client, ClientViewInfo> clientViewInfoDict = new Dictionary<Client, ClientViewInfo>(); 
-        private CommandThread ct;
+        private CommandThread commandThread;
 
         private Storyboard clientStoryboard;
         private double storyboardTime = 0.05;
 
         // for double-click to show settings window
-        private Double lt = 0;
-        private Point lp = new Point(0, 0);
+        private Double lastClickTime = 0;
+        private Point lastClickPoint = new Point(0, 0);
 
         private string magicKey = "";
         public MainViewer()
@@ -84,7 +84,7 @@ namespace AirScreenPCServer
             dispatcherTimer.Tick += new EventHandler(Timer_Tick);
             dispatcherTimer.Start();
 
-            ct = new CommandThread();
+            commandThread = new CommandThread();
             ChangeBackground(AirScreenGlobalParameters.xmlWallpaper);
         }
 
@@ -272,11 +272,11 @@ namespace AirScreenPCServer
                 NetFwTypeLib.INetFwMgr mgr = Activator.CreateInstance(netFwMgrType) as NetFwTypeLib.INetFwMgr;
                 string process = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
 
-                object enalbed, needWindowsNotify;
-                mgr.IsPortAllowed(process, NetFwTypeLib.NET_FW_IP_VERSION_.NET_FW_IP_VERSION_V4, AirScreenServerNet.ListenPort, null, NetFwTypeLib.NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP, out enalbed, out needWindowsNotify);
+                object enabled, needWindowsNotify;
+                mgr.IsPortAllowed(process, NetFwTypeLib.NET_FW_IP_VERSION_.NET_FW_IP_VERSION_V4, AirScreenServerNet.ListenPort, null, NetFwTypeLib.NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP, out enabled, out needWindowsNotify);
 
                 // The comparison is true only when the returned object is a boxed false.
-                if (enalbed as bool? == false)
+                if (enabled as bool? == false)
                 {
                     firewallStatus.Visibility = Visibility.Visible;
                 }
@@ -327,10 +327,10 @@ namespace AirScreenPCServer
             // px of the first toggles maximize. Any other press starts a window drag.
             Double timeStamp = (DateTime.Now.ToUniversalTime() - new DateTime(1970, 1, 1,0,0,0, System.DateTimeKind.Utc)).TotalMilliseconds;
             Point p = e.GetPosition(this);
-            if (timeStamp - lt < 500 )
+            if (timeStamp - lastClickTime < 500 )
             {
-                Double distX = Math.Abs(p.X - lp.X);
-                Double distY = Math.Abs(p.Y - lp.Y);
+                Double distX = Math.Abs(p.X - lastClickPoint.X);
+                Double distY = Math.Abs(p.Y - lastClickPoint.Y);
                 if ( distX < 15 && distY < 10)
                 {
                     if (this.WindowState == WindowState.Normal)
@@ -346,14 +346,14 @@ namespace AirScreenPCServer
             }
             else
             {
-                // DragMove returns only when the button is released, so lt records the time after
-                // the drag ends.
+                // DragMove returns only when the button is released, so lastClickTime records the
+                // time after the drag ends.
                 this.DragMove();
             }
             // The time and point are updated on every press, so a third quick press counts as a
             // double-click again.
-            lt = timeStamp;
-            lp = p;
+            lastClickTime = timeStamp;
+            lastClickPoint = p;
         }
 
         private void TitleBar_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
@@ -462,23 +462,23 @@ namespace AirScreenPCServer
         private void Insert(Client client)
         {
             
-            FrameworkElement fe = null;
+            FrameworkElement emptyBlock = null;
             foreach (FrameworkElement child in ViewContainer.Children)
             {
                 if (child as Block2 != null)
                 {
-                    fe = child;
+                    emptyBlock = child;
                     break;
                 }
             }
             // AddClientHandler closes a connection when every tile is taken, so a tile is found here.
-            if (fe != null)
+            if (emptyBlock != null)
             {
 
-                Double client_width = fe.Width;
-                Double client_height = fe.Height;
-                Double client_left = Canvas.GetLeft(fe);
-                Double client_top = Canvas.GetTop(fe);
+                Double client_width = emptyBlock.Width;
+                Double client_height = emptyBlock.Height;
+                Double client_left = Canvas.GetLeft(emptyBlock);
+                Double client_top = Canvas.GetTop(emptyBlock);
 
 
                 client.Width = client_width;
@@ -487,7 +487,7 @@ namespace AirScreenPCServer
                 Canvas.SetTop(client, client_top);
                 Panel.SetZIndex(client, 98);
 
-                int index = ViewContainer.Children.IndexOf(fe);
+                int index = ViewContainer.Children.IndexOf(emptyBlock);
                 ViewContainer.Children.RemoveAt(index);
                 ViewContainer.Children.Insert(index, client);
                 ClientViewInfo info = new ClientViewInfo();
@@ -834,7 +834,7 @@ namespace AirScreenPCServer
         /// The client may already have been removed from the dict by a delete, so the lookup is
         /// guarded.
         /// </summary>
-        private void ThumnailStoryboard_Completed(object sender, EventArgs e)
+        private void ThumbnailStoryboard_Completed(object sender, EventArgs e)
         {
             Timeline tl = (sender as ClockGroup).Timeline;
 

@@ -29,7 +29,7 @@ namespace AirScreenPCServer
     class SimpleGestureRecognition
     {
         List<Point> centerPoint;
-        public SimpleGestureType orignalType;
+        public SimpleGestureType originalType;
         public SimpleGestureType lastType;
         public SimpleGestureType currentType;
 
@@ -42,7 +42,7 @@ namespace AirScreenPCServer
         {
             centerPoint = new List<Point>();
             touchPoints = new List<SimpleTouchPoint>();
-            orignalType = SimpleGestureType.Click;
+            originalType = SimpleGestureType.Click;
             lastType = SimpleGestureType.None;
             currentType = SimpleGestureType.None;
         }
@@ -110,7 +110,7 @@ namespace AirScreenPCServer
         {
             centerPoint.Clear();
             touchPoints.Clear();
-            orignalType = SimpleGestureType.Click;
+            originalType = SimpleGestureType.Click;
             lastType = SimpleGestureType.None;
             currentType = SimpleGestureType.None;
         }
@@ -119,24 +119,24 @@ namespace AirScreenPCServer
         {
             SimpleTouchGesture item = new SimpleTouchGesture();
             DateTime dt = DateTime.Now;
-            bool flag = false;
+            bool isAdded = false;
 
             switch (tt)
             {
                 case SimpleTouchType.Down:
-                    flag = AddDownPoint(id, p, dt);
+                    isAdded = AddDownPoint(id, p, dt);
                     break;
                 case SimpleTouchType.Move:
-                    flag = AddMovePoint(id, p, dt);
+                    isAdded = AddMovePoint(id, p, dt);
                     break;
                 case SimpleTouchType.Up:
-                    flag = AddUpPoint(id, p, dt);
+                    isAdded = AddUpPoint(id, p, dt);
                     break;
                 default:
                     break;
             }
 
-            if (flag)
+            if (isAdded)
             {
                 item = GetGestureInternal(touchPoints);
             }

@@ -25,7 +25,7 @@ namespace AirScreenPCServer
 
         Thread udpListenClientInfoThread;
         Thread udpSendServerInfoThread;
-        Object obj;
+        Object sendBufferLock;
 
         public UDPBroadCast()
         {
@@ -50,7 +50,7 @@ namespace AirScreenPCServer
                 Array.Copy(pinBytes, 0, sendBuffer, 8 + serverNameBytes.Length + 1, pinBytes.Length);
             }
 
-            obj = new Object();
+            sendBufferLock = new Object();
             udpListenClientInfoThreadAlive = true;
             udpListenClientInfoThread = new Thread(UdpListenClientInfoFunc);
             udpListenClientInfoThread.Name = "[AS] UDP Socket Listen Client Info";
@@ -110,7 +110,7 @@ namespace AirScreenPCServer
             {
                 try
                 {
-                    lock(obj)
+                    lock(sendBufferLock)
                     {
                         foreach (UdpClient uc in sendNet)
                         {
@@ -185,9 +185,9 @@ namespace AirScreenPCServer
 
                 if (length >= 8)
                 {
-                    int m = BitConverter.ToInt32(receiveBytes, 0);
+                    int type = BitConverter.ToInt32(receiveBytes, 0);
 
-                    switch (m)
+                    switch (type)
                     {
                         case Discover:
                             {
@@ -223,7 +223,7 @@ namespace AirScreenPCServer
                         case DiscoverRequestServerName:
                             {
                                 // client device requests the server name.
-                                lock (obj)
+                                lock (sendBufferLock)
                                 {
                                     uc.Send(sendBuffer, sendBuffer.Length, remoteIpEndPoint);
                                 }
@@ -262,7 +262,7 @@ namespace AirScreenPCServer
         //only call this function when the server name or xmlPinCode was changed in the configuration panel
         public void UpdateServerParameter()
         {
-            lock (obj)
+            lock (sendBufferLock)
             {
                 serverNameBytes = Encoding.UTF8.GetBytes(Dns.GetHostName());
                 byte[] pinBytes = Encoding.UTF8.GetBytes(AirScreenGlobalParameters.xmlPinCode);

@@ -45,8 +45,8 @@ namespace LiveServer
         byte[] imageData = new byte[2560 * 1600 * 3];
 
 
-        SolidColorBrush brush1 = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0xFF, 0xF4, 0xF4, 0xF4));
-        SolidColorBrush brush2 = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0xFF, 0xB0, 0xB0, 0xB0));
+        SolidColorBrush defaultBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0xFF, 0xF4, 0xF4, 0xF4));
+        SolidColorBrush hoverBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0xFF, 0xB0, 0xB0, 0xB0));
 
 
         List<ClientNet> clientList = new List<ClientNet>();
@@ -90,7 +90,7 @@ namespace LiveServer
 
             (new Thread(SendScreenImageProc) { Name = "Broadcasting Screen Image" }).Start();
             (new Thread(ListenThreadProc) { Name = "Listening Connection Request Thread" }).Start();
-            (new Thread(BroadcastThradProc) { Name = "Broadcast API Version Thread" }).Start();
+            (new Thread(BroadcastThreadProc) { Name = "Broadcast API Version Thread" }).Start();
             (new Thread(ListenFileThreadProc) { Name = "Listening File Request Thread" }).Start();
 
 
@@ -119,8 +119,8 @@ namespace LiveServer
         private void ShowStatusPanel()
         {
             StatusTab.Background = Brushes.White;
-            SettingsTab.Background = brush1;
-            AboutTab.Background = brush1;
+            SettingsTab.Background = defaultBrush;
+            AboutTab.Background = defaultBrush;
 
 
             StatusPanel.Visibility = Visibility.Visible;
@@ -130,9 +130,9 @@ namespace LiveServer
 
         private void ShowSettingsPanel()
         {
-            StatusTab.Background = brush1;
+            StatusTab.Background = defaultBrush;
             SettingsTab.Background = Brushes.White;
-            AboutTab.Background = brush1;
+            AboutTab.Background = defaultBrush;
 
             StatusPanel.Visibility = Visibility.Hidden;
             SettingsPanel.Visibility = Visibility.Visible;
@@ -141,8 +141,8 @@ namespace LiveServer
 
         private void ShowAboutPanel()
         {
-            StatusTab.Background = brush1;
-            SettingsTab.Background = brush1;
+            StatusTab.Background = defaultBrush;
+            SettingsTab.Background = defaultBrush;
             AboutTab.Background = Brushes.White;
 
             StatusPanel.Visibility = Visibility.Hidden;
@@ -157,8 +157,8 @@ namespace LiveServer
                 return;
             }
 
-            var v = Environment.OSVersion.Version.ToString();
-            if (v.Contains("6.3") || v.Contains("6.2"))
+            var osVersion = Environment.OSVersion.Version.ToString();
+            if (osVersion.Contains("6.3") || osVersion.Contains("6.2"))
             {
                 captureScreen = new DXGICaptureScreen();
                 captureScreen.frameRate = 30;
@@ -366,7 +366,7 @@ namespace LiveServer
             }
         }
 
-        void BroadcastThradProc()
+        void BroadcastThreadProc()
         {
             UdpClient client = new UdpClient();
             client.Connect(IPAddress.Broadcast, 17072);
@@ -554,11 +554,11 @@ namespace LiveServer
         {
             if (sender.Equals(ActionButton))
             {
-                ActionButton.Background = brush2;
+                ActionButton.Background = hoverBrush;
             }
             else if (sender.Equals(ShowButton))
             {
-                ShowButton.Background = brush2;
+                ShowButton.Background = hoverBrush;
             }
 
         }
@@ -567,11 +567,11 @@ namespace LiveServer
         {
             if (sender.Equals(ActionButton))
             {
-                ActionButton.Background = brush1;
+                ActionButton.Background = defaultBrush;
             }
             else if (sender.Equals(ShowButton))
             {
-                ShowButton.Background = brush1;
+                ShowButton.Background = defaultBrush;
             }
 
         }

@@ -30,9 +30,9 @@ namespace LiveServer
             fileSocket = s;
             fileSocket.ReceiveTimeout = 0;
 
-            Thread thread_recv = new Thread(new ThreadStart(ReceiveFileProc));
-            thread_recv.Name = "Receive File Thread";
-            thread_recv.Start();
+            Thread receiveThread = new Thread(new ThreadStart(ReceiveFileProc));
+            receiveThread.Name = "Receive File Thread";
+            receiveThread.Start();
         }
 
         void ReceiveFileProc()
@@ -49,13 +49,13 @@ namespace LiveServer
                     {
                         break;
                     }
-                    int Count = fileSocket.Receive(buf);
-                    if (Count <= 0)
+                    int count = fileSocket.Receive(buf);
+                    if (count <= 0)
                     {
                         break;
                     }
-                    Array.Copy(buf, 0, dataBuf, dataBufLen, Count);
-                    dataBufLen += Count;
+                    Array.Copy(buf, 0, dataBuf, dataBufLen, count);
+                    dataBufLen += count;
 
                     while (true)
                     {

@@ -167,11 +167,11 @@ namespace AirScreenPCServer.Control
         private void AssignUdpPortToClient()
         {
             int localUdpPort = App.Curr.serverStatus.ClientUdpPort;
-            IPEndPoint EPhost = new IPEndPoint(IPAddress.Any, localUdpPort);
+            IPEndPoint localEndPoint = new IPEndPoint(IPAddress.Any, localUdpPort);
             udpSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             // allow udp client to bind same port
             udpSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            udpSocket.Bind(EPhost);
+            udpSocket.Bind(localEndPoint);
 
             byte[] buffer = new byte[12];
             AirScreenGlobalParameters.MarshalTLVHeader((int)AirScreenGlobalParameters.PacketType.ASPT_TLV_SET_CLIENT_UDP_PORT, 12, buffer);
@@ -399,7 +399,7 @@ namespace AirScreenPCServer.Control
             }
         }
 
-        private void TLVActionRequestThumnail()
+        private void TLVActionRequestThumbnail()
         {
             ThumbnailClient();
         }
@@ -509,8 +509,8 @@ namespace AirScreenPCServer.Control
                 TheViewer.ShowNativeCursor(false);
                 TheAnnotator.SetShortcutType(clientType);
                 ChangeViewerAnnotatorType(ClientType.AppleMac);
-                Thread SendTLVToMacThread = new Thread(SendTLVToMacProc) {Name = "Send TLV to Mac Thread"};
-                SendTLVToMacThread.Start();
+                Thread sendTLVToMacThread = new Thread(SendTLVToMacProc) {Name = "Send TLV to Mac Thread"};
+                sendTLVToMacThread.Start();
                 clientName = "Mac";
             }
             else if (buf[8] == 2)
@@ -603,7 +603,7 @@ namespace AirScreenPCServer.Control
                     break;
 
                 case (Int32)AirScreenGlobalParameters.PacketType.ASPT_TLV_REQUEST_THUMBNAIL:
-                    TLVActionRequestThumnail();
+                    TLVActionRequestThumbnail();
                     break;
 
                 case (Int32)AirScreenGlobalParameters.PacketType.ASPT_TLV_REQUEST_FULLSCREEN:

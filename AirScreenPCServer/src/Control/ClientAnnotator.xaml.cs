@@ -199,46 +199,46 @@ namespace AirScreenPCServer.Control
                 {
                     // The arrow's line and head are moved into one child canvas, so a single undo
                     // removes both.
-                    Canvas temp = new Canvas();
-                    temp.Width = DraftCanvas.Width;
-                    temp.Height = DraftCanvas.Height;
-                    temp.Background = Brushes.Transparent;
+                    Canvas group = new Canvas();
+                    group.Width = DraftCanvas.Width;
+                    group.Height = DraftCanvas.Height;
+                    group.Background = Brushes.Transparent;
                     // The children are copied out and DraftCanvas is cleared before re-adding
                     // them. A WPF element cannot have two parents at once.
-                    var array = new UIElement[DraftCanvas.Children.Count];
+                    var parts = new UIElement[DraftCanvas.Children.Count];
                     for (int i = 0; i < DraftCanvas.Children.Count; i++)
                     {
-                        array[i] = DraftCanvas.Children[i];
+                        parts[i] = DraftCanvas.Children[i];
                     }
                     DraftCanvas.Children.Clear();
-                    for (int i = 0; i < array.Length; i++)
+                    for (int i = 0; i < parts.Length; i++)
                     {
-                        temp.Children.Add(array[i]);
+                        group.Children.Add(parts[i]);
                     }
-                    this.AnnotationCanvas.Children.Add(temp);
+                    this.AnnotationCanvas.Children.Add(group);
 
                 }
                 else if (this.annotationType == AnnotationType.Brush || this.annotationType == AnnotationType.Highlight)
                 {
-                    Canvas temp = new Canvas();
-                    temp.Width = DraftCanvas.Width;
-                    temp.Height = DraftCanvas.Height;
-                    temp.Background = Brushes.Transparent;
+                    Canvas group = new Canvas();
+                    group.Width = DraftCanvas.Width;
+                    group.Height = DraftCanvas.Height;
+                    group.Background = Brushes.Transparent;
                     // In Brush and Highlight modes DraftCanvas holds only Line segments, so the
                     // cast holds.
-                    var array = new Line[DraftCanvas.Children.Count];
-                    for (int i = 0; i < array.Length; i++)
+                    var parts = new Line[DraftCanvas.Children.Count];
+                    for (int i = 0; i < parts.Length; i++)
                     {
-                        array[i] = (Line)DraftCanvas.Children[i];
+                        parts[i] = (Line)DraftCanvas.Children[i];
                     }
                     DraftCanvas.Children.Clear();
-                    for (int i = 0; i < array.Length; i++)
+                    for (int i = 0; i < parts.Length; i++)
                     {
-                        temp.Children.Add(array[i]);
+                        group.Children.Add(parts[i]);
                     }
                     // The whole stroke becomes one child of AnnotationCanvas, so undo removes it
                     // as a unit.
-                    this.AnnotationCanvas.Children.Add(temp);
+                    this.AnnotationCanvas.Children.Add(group);
                 }
                 else if (this.annotationType == AnnotationType.Line)
                 {
@@ -512,50 +512,50 @@ namespace AirScreenPCServer.Control
             // command code. BitConverter writes them in the machine's byte order. The array starts
             // zeroed, so a type without a branch, such as Idle, sends code 0, the same bytes as
             // Esc.
-            byte[] b = new byte[12];
-            Array.Copy(BitConverter.GetBytes(0x50510002), 0, b, 0, 4);
-            Array.Copy(BitConverter.GetBytes(b.Length), 0, b, 4, 4);
+            byte[] packet = new byte[12];
+            Array.Copy(BitConverter.GetBytes(0x50510002), 0, packet, 0, 4);
+            Array.Copy(BitConverter.GetBytes(packet.Length), 0, packet, 4, 4);
 
             if (type == RemoteOperationType.Esc)
             {
-                Array.Copy(BitConverter.GetBytes(0), 0, b, 8, 4);
+                Array.Copy(BitConverter.GetBytes(0), 0, packet, 8, 4);
             }
             else if (type == RemoteOperationType.WinExplorer)
             {
-                Array.Copy(BitConverter.GetBytes(1), 0, b, 8, 4);
+                Array.Copy(BitConverter.GetBytes(1), 0, packet, 8, 4);
             }
             else if (type == RemoteOperationType.WinWindow)
             {
-                Array.Copy(BitConverter.GetBytes(7), 0, b, 8, 4);
+                Array.Copy(BitConverter.GetBytes(7), 0, packet, 8, 4);
             }
             else if (type == RemoteOperationType.Enter)
             {
-                Array.Copy(BitConverter.GetBytes(4), 0, b, 8, 4);
+                Array.Copy(BitConverter.GetBytes(4), 0, packet, 8, 4);
             }
             else if (type == RemoteOperationType.Left)
             {
-                Array.Copy(BitConverter.GetBytes(6), 0, b, 8, 4);
+                Array.Copy(BitConverter.GetBytes(6), 0, packet, 8, 4);
             }
             else if (type == RemoteOperationType.Right)
             {
-                Array.Copy(BitConverter.GetBytes(5), 0, b, 8, 4);
+                Array.Copy(BitConverter.GetBytes(5), 0, packet, 8, 4);
             }
 
             else if (type == RemoteOperationType.MacMissionControl)
             {
-                Array.Copy(BitConverter.GetBytes(8), 0, b, 8, 4);
+                Array.Copy(BitConverter.GetBytes(8), 0, packet, 8, 4);
             }
             else if (type == RemoteOperationType.MacLaunchpad)
             {
-                Array.Copy(BitConverter.GetBytes(9), 0, b, 8, 4);
+                Array.Copy(BitConverter.GetBytes(9), 0, packet, 8, 4);
             }
             else if (type == RemoteOperationType.MacFullScreen)
             {
-                Array.Copy(BitConverter.GetBytes(10), 0, b, 8, 4);
+                Array.Copy(BitConverter.GetBytes(10), 0, packet, 8, 4);
             }
             if (SendTLV != null)
             {
-                SendTLV(b, b.Length);
+                SendTLV(packet, packet.Length);
             }
         }
 

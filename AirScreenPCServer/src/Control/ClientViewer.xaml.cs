@@ -788,13 +788,13 @@ namespace AirScreenPCServer.Control
         private void SendTouchPointsEvent(List<ReportTouchPoint> rtp)
         {
             int length = 10 + rtp.Count * 6;
-            byte[] touch1TLV = new byte[length];
-            AirScreenGlobalParameters.MarshalTLVHeader((int)AirScreenTlvType.RemoteMultiTouch, length, touch1TLV);
-            AirScreenGlobalParameters.MarshalInt16ToByte((short)rtp.Count, touch1TLV, 8);
+            byte[] touchTLV = new byte[length];
+            AirScreenGlobalParameters.MarshalTLVHeader((int)AirScreenTlvType.RemoteMultiTouch, length, touchTLV);
+            AirScreenGlobalParameters.MarshalInt16ToByte((short)rtp.Count, touchTLV, 8);
             for (int i = 0; i < rtp.Count; i++)
             {
-                touch1TLV[10 + i * 6] = (byte)(rtp[i].id % 100);
-                touch1TLV[11 + i * 6] = (byte)rtp[i].type;
+                touchTLV[10 + i * 6] = (byte)(rtp[i].id % 100);
+                touchTLV[11 + i * 6] = (byte)rtp[i].type;
                 if (rtp[i].type == SimpleTouchType.Up)
                 {
                     Console.WriteLine("send touch up, id = " + rtp[i].id % 100 + ", x = " + rtp[i].x + ", y = " + rtp[i].y);
@@ -804,15 +804,15 @@ namespace AirScreenPCServer.Control
                     Console.WriteLine("send touch down, id = " + rtp[i].id % 100 + ", x = " + rtp[i].x + ", y = " + rtp[i].y);
                 }
 
-                AirScreenGlobalParameters.MarshalInt16ToByte((short)rtp[i].x, touch1TLV, 12 + i * 6);
-                AirScreenGlobalParameters.MarshalInt16ToByte((short)rtp[i].y, touch1TLV, 14 + i * 6);
+                AirScreenGlobalParameters.MarshalInt16ToByte((short)rtp[i].x, touchTLV, 12 + i * 6);
+                AirScreenGlobalParameters.MarshalInt16ToByte((short)rtp[i].y, touchTLV, 14 + i * 6);
             }
 
             if (SendTLV != null && AirScreenGlobalParameters.isPQDeviceConnected)
             {
                 sendTouchCount += rtp.Count;
 
-                SendTLV(touch1TLV, length);
+                SendTLV(touchTLV, length);
             }
         }
 
