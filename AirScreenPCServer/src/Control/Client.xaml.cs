@@ -436,15 +436,15 @@ namespace AirScreenPCServer.Control
                     int duplicateIndex = 1;
                     while (File.Exists(file))
                     {
-                        string[] temp = fileName.Split('.');
-                        if (temp.Length == 1)
+                        string[] nameParts = fileName.Split('.');
+                        if (nameParts.Length == 1)
                         {
                             file = filePath + "\\" + fileName + "(" + duplicateIndex + ")";
                         }
                         else
                         {
-                            temp[temp.Length - 2] = temp[temp.Length - 2] + "(" + duplicateIndex + ")";
-                            file = filePath + "\\" + String.Join(".", temp);
+                            nameParts[nameParts.Length - 2] = nameParts[nameParts.Length - 2] + "(" + duplicateIndex + ")";
+                            file = filePath + "\\" + String.Join(".", nameParts);
                         }
                         duplicateIndex++;
                     }

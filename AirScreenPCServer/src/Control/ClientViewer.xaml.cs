@@ -540,19 +540,19 @@ namespace AirScreenPCServer.Control
 
         private void OperationCanvas_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            var mouse_loc = e.GetPosition(this);
-            var np = MouseXYToImagePercent(mouse_loc.X, mouse_loc.Y);
+            var mousePosition = e.GetPosition(this);
+            var imagePoint = MouseXYToImagePercent(mousePosition.X, mousePosition.Y);
             if (e.StylusDevice == null)
             {
                 Console.WriteLine("Mouse Down");
                 if (e.LeftButton == MouseButtonState.Pressed)
-                    SendMouseDownEvent(MouseButtonType.LeftPressed, np);
+                    SendMouseDownEvent(MouseButtonType.LeftPressed, imagePoint);
                 else if (e.MiddleButton == MouseButtonState.Pressed)
-                    SendMouseDownEvent(MouseButtonType.MiddlePressed, np);
+                    SendMouseDownEvent(MouseButtonType.MiddlePressed, imagePoint);
                 else if (e.RightButton == MouseButtonState.Pressed)
-                    SendMouseDownEvent(MouseButtonType.RightPressed, np);
+                    SendMouseDownEvent(MouseButtonType.RightPressed, imagePoint);
                 else
-                    SendMouseDownEvent(MouseButtonType.AllReleased, np);
+                    SendMouseDownEvent(MouseButtonType.AllReleased, imagePoint);
                 serverMouseDown = true;
             }
         }
@@ -578,19 +578,19 @@ namespace AirScreenPCServer.Control
 
         private void OperationCanvas_MouseUp(object sender, MouseButtonEventArgs e)
         {
-            var mouse_loc = e.GetPosition(this);
-            var np = MouseXYToImagePercent(mouse_loc.X, mouse_loc.Y);
+            var mousePosition = e.GetPosition(this);
+            var imagePoint = MouseXYToImagePercent(mousePosition.X, mousePosition.Y);
             if (e.StylusDevice == null && client != null)
             {
                 Console.WriteLine("Mouse Up");
                 if (e.LeftButton == MouseButtonState.Pressed)
-                    SendMouseDownEvent(MouseButtonType.LeftPressed, np);
+                    SendMouseDownEvent(MouseButtonType.LeftPressed, imagePoint);
                 else if (e.MiddleButton == MouseButtonState.Pressed)
-                    SendMouseDownEvent(MouseButtonType.MiddlePressed, np);
+                    SendMouseDownEvent(MouseButtonType.MiddlePressed, imagePoint);
                 else if (e.RightButton == MouseButtonState.Pressed)
-                    SendMouseDownEvent(MouseButtonType.RightPressed, np);
+                    SendMouseDownEvent(MouseButtonType.RightPressed, imagePoint);
                 else
-                    SendMouseDownEvent(MouseButtonType.AllReleased, np);
+                    SendMouseDownEvent(MouseButtonType.AllReleased, imagePoint);
                 this.Cursor = System.Windows.Input.Cursors.Arrow; // Recover client cursor in case of Client's mouse move out of window
                 this.serverMouseDown = false;
             }
