@@ -200,48 +200,7 @@ namespace AirScreenPCServer.Control
 
         public void ReleaseViewer()
         {
-            this.isAlive = false;
-            this.touchTimer.Stop();
-            this.DeactiveKeyTouchHook();
-            System.Threading.Thread.Sleep(200);
-            try
-            {
-                if (this.videoDrawingThread != null && this.videoDrawingThread.IsAlive)
-                {
-                    this.videoDrawingThread.Join();
-                }
-
-                if (this.audioPlayingThread != null && this.audioPlayingThread.IsAlive)
-                {
-                    this.audioPlayingThread.Join();
-                }
-            }
-            catch (Exception error)
-            {
-                Console.WriteLine(error.Message);
-            }
-
-            FFMPEGWrapper.FFMpegDecoder_Deinit(this.ffmpegPtr);
-            this.timer.Stop();
-            this.audioProvider = null;
-            this.audioFormat = null;
-            if (this.audioOut != null)
-            {
-                this.audioOut.Dispose();
-            }
-            this.audioOut = null;
-            containerBitmap = null;
-            lock (this.videoQueue)
-            {
-                this.videoQueue.Clear();
-                this.videoQueue = null;
-            }
-
-            lock (this.audioQueue)
-            {
-                this.audioQueue.Clear();
-                this.audioQueue = null;
-            }
+            Close();
         }
 
         public void ActiveKeyTouchHook()
