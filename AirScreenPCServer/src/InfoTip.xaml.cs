@@ -61,18 +61,12 @@ namespace AirScreenPCServer
 
         #endregion
 
+        /// <summary>
+        /// The title stays empty, as it is in the layout.
+        /// </summary>
         public static void Show(string info)
         {
-            InfoTip tip = new InfoTip();
-            tip.tbText.Text = info;
-            // The window is not laid out before it is shown, so the text is measured here.
-            tip.tbText.Measure(new Size(tip.Width, double.PositiveInfinity));
-            tip.tbText.Arrange(new Rect(tip.tbText.DesiredSize));
-            if (tip.tbText.ActualHeight > 86)
-            {
-                tip.Height = tip.Height + (tip.tbText.ActualHeight - 86);
-            }
-            tip.ShowDialog();
+            Show(info, "");
         }
 
         public static void Show(string info, string title)
