@@ -25,32 +25,12 @@ namespace AirScreenPCServer
 
         Thread udpListenClientInfoThread;
         Thread udpSendServerInfoThread;
-        Object sendBufferLock;
+        Object sendBufferLock = new Object();
 
         public UDPBroadCast()
         {
-            serverNameBytes = Encoding.UTF8.GetBytes(Dns.GetHostName());
-            byte[] pinBytes = Encoding.UTF8.GetBytes(AirScreenGlobalParameters.xmlPinCode);
+            UpdateServerParameter();
 
-            int length = 8 + serverNameBytes.Length;
-
-            if (pinBytes.Length > 0)
-            {
-                length = length + pinBytes.Length + 1;
-            }
-
-            sendBuffer = new byte[length];
-            AirScreenGlobalParameters.MarshalTLVHeader(DiscoverReplyServerName, length, sendBuffer);
-
-            Array.Copy(serverNameBytes, 0, sendBuffer, 8, serverNameBytes.Length);
-
-            if (pinBytes.Length > 0)
-            {
-                sendBuffer[8 + serverNameBytes.Length] = 0;
-                Array.Copy(pinBytes, 0, sendBuffer, 8 + serverNameBytes.Length + 1, pinBytes.Length);
-            }
-
-            sendBufferLock = new Object();
             udpListenClientInfoThreadAlive = true;
             udpListenClientInfoThread = new Thread(UdpListenClientInfoFunc);
             udpListenClientInfoThread.Name = "[AS] UDP Socket Listen Client Info";
@@ -259,7 +239,8 @@ namespace AirScreenPCServer
         }
 
 
-        //only call this function when the server name or xmlPinCode was changed in the configuration panel
+        // The constructor builds the first reply with this; call it again when the server name or
+        // xmlPinCode was changed in the configuration panel
         public void UpdateServerParameter()
         {
             lock (sendBufferLock)
